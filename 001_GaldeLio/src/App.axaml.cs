@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
 using GaldeLio.ViewModels;
 using GaldeLio.Views;
 
@@ -36,6 +37,20 @@ public class App : Application
             // The view model lives as long as the app and is disposed only on Exit, never when the
             // window is hidden.
             desktop.Exit += (_, _) => vm.Dispose();
+
+            // Bandeja: o X só esconde a janela; daqui ela volta, e "Sair" encerra de fato.
+            var open = new NativeMenuItem("Abrir o GaldeLio");
+            open.Click += (_, _) => window.BringToFront();
+            var quit = new NativeMenuItem("Sair");
+            quit.Click += (_, _) => { window.CloseAllowed = true; desktop.Shutdown(); };
+            var tray = new TrayIcon
+            {
+                Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GaldeLio/Assets/galdelio.png"))),
+                ToolTipText = "GaldeLio",
+                Menu = new NativeMenu { Items = { open, new NativeMenuItemSeparator(), quit } },
+            };
+            tray.Clicked += (_, _) => window.BringToFront();
+            TrayIcon.SetIcons(this, new TrayIcons { tray });
 
             // Outra instância pediu para mostrar a janela: traz esta para a frente.
             if (Program.Instance != null)

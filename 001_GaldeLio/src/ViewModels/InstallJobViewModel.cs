@@ -12,7 +12,7 @@ public sealed class InstallJobViewModel : ViewModelBase
     private JobState _state;
     private string? _lastLine;
 
-    public InstallJobViewModel(InstallRequest request, AppItemViewModel item)
+    public InstallJobViewModel(InstallRequest request, AppItemViewModel? item)
     {
         Request = request;
         Item = item;
@@ -28,7 +28,7 @@ public sealed class InstallJobViewModel : ViewModelBase
     }
 
     public InstallRequest Request { get; }
-    public AppItemViewModel Item { get; }
+    public AppItemViewModel? Item { get; }
     public CancellationTokenSource Cts { get; }
     public string? LogPath { get; set; }
 

@@ -391,6 +391,19 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         foreach (var a in _all) a.RefreshRelativeTimes();
     }
 
+    /// <summary>Janela de volta da bandeja ou de outra execução: o mesmo que voltar ao primeiro plano.</summary>
+    public void OnRestored() => OnActivated();
+
+    private DateTime _lastPointerActivity = DateTime.MinValue;
+
+    /// <summary>Movimento do ponteiro: vale como voltar ao primeiro plano, no máximo a cada 20 segundos.</summary>
+    public void PointerActivity()
+    {
+        if ((DateTime.Now - _lastPointerActivity).TotalSeconds < 20) return;
+        _lastPointerActivity = DateTime.Now;
+        OnActivated();
+    }
+
     public void UpdateLayout(double width)
     {
         _windowWidth = width;
@@ -822,7 +835,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
                 // Any unexpected exception is turned into a failed result so a single job cannot
                 // stop the rest of the queue.
                 try { r = await ScriptRunner.RunAsync(_updates.Http, job.Request, _showInstallerWindow, job.AppendLine, job.Cts.Token); }
-                catch (Exception ex) { Log.Error("Falha na instalação", ex); r = new InstallResult(false, null, "Falha inesperada: " + ex.Message); }
+                catch (Exception ex) { Log.Error("Falha na instalação", ex); r = new InstallResult(false, null, "Falha inesperada: " + ex.Message, null); }
 
                 job.LogPath = r.LogPath;
                 await FinishJobAsync(job, r);
@@ -1179,7 +1192,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         ShownJob = job;
     }
 
-    public void Install(AppItemViewModel item, bool isUpdate)
+    public void Install(AppItemViewModel item, bool update)
     {
         // An item with a running or queued job opens that job's log instead of queueing again.
         if (item.Job is { IsActive: true })
@@ -1200,7 +1213,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         }
 
         // An installed item is always queued as an update, even if the caller passed false.
-        Enqueue(item, isUpdate || item.IsInstalled);
+        Enqueue(item, update || item.IsInstalled);
     }
 
     /// <summary>Abre um pedido de confirmação dentro da janela (não usa MessageBox do sistema).</summary>

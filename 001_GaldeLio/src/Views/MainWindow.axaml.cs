@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using GaldeLio.ViewModels;
@@ -12,6 +15,98 @@ public partial class MainWindow : Window
     {
         AvaloniaXamlLoader.Load(this);
         PointerMoved += (_, e) => { try { (DataContext as MainWindowViewModel)?.PointerActivity(); } catch { } };
+
+        foreach (var name in new[] { "FavoritesList", "InstalledList", "AvailableList" })
+        {
+            var list = this.FindControl<ItemsControl>(name)!;
+            list.ItemTemplate = AppItemTemplate;
+            list.ItemsPanel = AppGridPanelTemplate;
+        }
+        var chips = this.FindControl<ListBox>("FilterChips")!;
+        chips.ItemsPanel = new FuncTemplate<Panel?>(CreateHorizontalPanel);
+        chips.ItemTemplate = new FuncDataTemplate<FilterOption>((_, _) => CreateTextItem());
+        this.FindControl<TextBox>("SearchBox")!.AddHandler(KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Tunnel);
+        var log = this.FindControl<TextBox>("JobLog")!;
+        log.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) log.CaretIndex = log.Text?.Length ?? 0; };
+
+        DataContextChanged += (_, _) => Attach(DataContext as MainWindowViewModel);
+        Activated += (_, _) => _vm?.OnActivated();
+        PositionChanged += (_, _) => ScheduleSaveWindow();
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == ClientSizeProperty) _vm?.UpdateLayout(ClientSize.Width);
+            if (e.Property == ClientSizeProperty || e.Property == WindowStateProperty) ScheduleSaveWindow();
+        };
+        _saveWindowTimer.Tick += (_, _) => { _saveWindowTimer.Stop(); SaveWindow(); };
+    }
+
+    private MainWindowViewModel? _vm;
+    private readonly DispatcherTimer _saveWindowTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+
+    /// <summary>Liga a janela ao view model: seletor de arquivo, área de transferência, minimizar e janela salva.</summary>
+    private void Attach(MainWindowViewModel? vm)
+    {
+        if (ReferenceEquals(_vm, vm)) return;
+        if (_vm != null)
+        {
+            _vm.AddCustomRequested -= OnAddCustomRequested;
+            _vm.CopyToClipboardRequested -= CopyToClipboard;
+            _vm.MinimizeRequested -= Minimize;
+        }
+        _vm = vm;
+        if (vm == null) return;
+        vm.AddCustomRequested += OnAddCustomRequested;
+        vm.CopyToClipboardRequested += CopyToClipboard;
+        vm.MinimizeRequested += Minimize;
+
+        if (vm.Settings.Window is { Width: > 0, Height: > 0 } saved)
+        {
+            Width = saved.Width;
+            Height = saved.Height;
+            var position = new PixelPoint(saved.X, saved.Y);
+            if (Screens.ScreenFromPoint(position) != null)
+            {
+                WindowStartupLocation = WindowStartupLocation.Manual;
+                Position = position;
+            }
+            if (saved.Maximized) WindowState = WindowState.Maximized;
+        }
+        vm.UpdateLayout(Width);
+    }
+
+    private void OnAddCustomRequested() => OnAddCustomClick(this, new RoutedEventArgs());
+
+    private Task CopyToClipboard(string text) => Clipboard?.SetTextAsync(text) ?? Task.CompletedTask;
+
+    private void Minimize() => WindowState = WindowState.Minimized;
+
+    private void OnSearchKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) { _vm?.LaunchFirst(); e.Handled = true; }
+        else if (e.Key == Key.Escape) { _vm?.ClearSearchCommand.Execute(null); e.Handled = true; }
+    }
+
+    private void ScheduleSaveWindow()
+    {
+        if (_vm == null || !IsVisible) return;
+        _saveWindowTimer.Stop();
+        _saveWindowTimer.Start();
+    }
+
+    /// <summary>Guarda tamanho, posição e se está maximizada (Settings.Window).</summary>
+    private void SaveWindow()
+    {
+        if (_vm == null || WindowState == WindowState.Minimized) return;
+        var saved = _vm.Settings.Window ??= new GaldeLio.Core.Models.WindowState();
+        saved.Maximized = WindowState == WindowState.Maximized;
+        if (WindowState == WindowState.Normal)
+        {
+            saved.Width = ClientSize.Width;
+            saved.Height = ClientSize.Height;
+            saved.X = Position.X;
+            saved.Y = Position.Y;
+        }
+        _vm.SaveSettings();
     }
 
     /// <summary>
@@ -34,6 +129,7 @@ public partial class MainWindow : Window
             // Arms a one-shot restore on the next pointer release while hidden; BringToFront
             // removes it so it never fires twice.
             PointerReleased += RestoreHandler;
+            SaveWindow();
             Hide();
         }
         base.OnClosing(e);

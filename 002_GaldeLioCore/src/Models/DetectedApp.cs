@@ -39,12 +39,16 @@ public sealed class DetectedApp
     /// </summary>
     public string? Arguments { get; set; }
     public string? WorkingDirectory { get; set; }
+    /// <summary>Linha Exec do .desktop (Linux).</summary>
+    public string? ExecLine { get; set; }
     /// <summary>Versão do software (quando disponível).</summary>
     public string? Version { get; set; }
     /// <summary>Fonte da detecção ("atalho", "registro", "pasta", "desktop", "app bundle") — informativo.</summary>
     public string Source { get; set; } = "";
     /// <summary>Arquivo de onde o ícone deve ser extraído (exe, .app, pasta.png, PNG oficial...). Padrão: o próprio <see cref="Path"/>.</summary>
     public string? IconSource { get; set; }
+    /// <summary>Programa adicionado manualmente pelo usuário.</summary>
+    public bool IsCustom { get; set; }
 
     /// <summary>
     /// Computed, not serialized. It checks only that Path is non-blank, not that the file exists.
