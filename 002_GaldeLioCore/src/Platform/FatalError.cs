@@ -28,7 +28,7 @@ public static class FatalError
                 var quoted = "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 if (Run("osascript", "-e", $"display dialog {quoted} with title \"GaldeLio\" buttons {{\"OK\"}} with icon stop")) return;
             }
-            else if (Environment.GetEnvironmentVariable("DISPLAY") is null && Environment.GetEnvironmentVariable("WAYLAND_DISPLAY") is null) { }
+            else if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WAYLAND_DISPLAY"))) { }
             else if (Run("zenity", "--error", "--title=GaldeLio", "--text=" + text)
                      || Run("kdialog", "--title", "GaldeLio", "--error", text)
                      || Run("xmessage", "-center", text))
