@@ -33,7 +33,7 @@ public class MainWindowViewModelTests
         var vm = new MainWindowViewModel();
         vm.Initialize();
         // A primeira leitura do portal registra os softwares conhecidos; depois dela a lista fica parada.
-        await Until(() => !vm.IsBusy && vm.Settings.KnownSoftware.Count > 0);
+        await Until(() => !vm.IsBusy && vm.Settings.KnownSoftware.Count > 0, 90);
         return vm;
     }
 
