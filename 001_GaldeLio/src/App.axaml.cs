@@ -28,7 +28,7 @@ public class App : Application
             // see a ready state.
             vm.Initialize();
             var window = new MainWindow { DataContext = vm };
-            if (Program.StartMinimized) window.WindowState = WindowState.Minimized;
+            if (Program.StartMinimized) window.Opened += (_, _) => window.WindowState = WindowState.Minimized;
             desktop.MainWindow = window;
 
             // O app encerra quando a janela principal fecha de fato; ao sair,

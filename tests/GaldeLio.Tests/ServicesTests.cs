@@ -110,4 +110,24 @@ public class ServicesTests
         Assert.Equal("18.28", await updates.GetVersionFromPortalAsync(server.Base + "download/", "EvvoTro Prisma"));
         Assert.Null(await updates.GetVersionFromPortalAsync(server.Base + "download/", "EvvoTro Studio"));
     }
+
+    [Fact]
+    public void SingleInstance_second_start_is_refused_and_signals_the_first()
+    {
+        var name = "GaldeLio-teste-" + Guid.NewGuid().ToString("N");
+        using var first = new SingleInstance(name);
+        Assert.True(first.TryAcquire());
+        var shown = false;
+        first.ActivationHandler = () => shown = true;
+
+        using var second = new SingleInstance(name);
+        // Outra thread: a dona do mutex poderia tomá-lo de novo.
+        var acquired = true;
+        var other = new Thread(() => acquired = second.TryAcquire());
+        other.Start();
+        other.Join();
+        Assert.False(acquired);
+        Assert.True(second.SignalExisting());
+        Assert.True(shown);
+    }
 }

@@ -32,7 +32,7 @@ public sealed class SingleInstance : IDisposable
     {
         try
         {
-            _mutex = new Mutex(true, _name, out _owned);
+            _mutex = new Mutex(true, @"Global\" + _name, out _owned); // Global: o mesmo em todas as sessões do usuário
             if (!_owned)
             {
                 // The mutex exists but may be unowned; WaitOne(0) tries to take it without
