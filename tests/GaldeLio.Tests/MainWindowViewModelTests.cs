@@ -137,8 +137,6 @@ public class MainWindowViewModelTests
             printf '[Desktop Entry]\nType=Application\nName=EvvoTro Agenda\nExec=%s\nX-EvvoTro-Id=agenda\nX-EvvoTro-Version=2.1\n' "$dir/agenda" \
               > "$HOME/.local/share/applications/evvotro-agenda.desktop"
             """);
-        // O portal já publica uma versão mais nova que a do script: a instalação vale, com o aviso de atualização.
-        server.Files["/download/agenda/versao.txt"] = ("text/plain", "3.0\n");
         server.Files["/download/quebrado/instalar.sh"] = ("text/plain", "#!/bin/bash\necho baixando\necho '[erro] Pacote corrompido'\n");
         var vm = await Start();
 
@@ -155,7 +153,6 @@ public class MainWindowViewModelTests
         Assert.Contains("Instalando o EvvoTro Agenda", ok.LogText);
         var installed = vm.Installed.Single(i => i.Id == "agenda");
         Assert.Equal("2.1", installed.Version);
-        Assert.True(installed.HasUpdate);
         Assert.Equal(JobState.Failed, failed.State);
         Assert.Equal("[erro] Pacote corrompido", failed.Message);
         Assert.Contains(vm.Available, i => i.Id == "quebrado");

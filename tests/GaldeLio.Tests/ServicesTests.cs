@@ -130,4 +130,29 @@ public class ServicesTests
         Assert.True(second.SignalExisting());
         Assert.True(shown);
     }
+
+    [Fact]
+    public void FatalError_without_a_display_writes_the_message_to_standard_error()
+    {
+        using var t = new TempHome();
+        // Como o xmessage de verdade sem tela: avisa e sai com 1.
+        var xmessage = t.File("bin/xmessage", "#!/bin/sh\necho \"Error: Can't open display: $DISPLAY\" >&2\nexit 1\n", executable: true);
+        var (display, path) = (Environment.GetEnvironmentVariable("DISPLAY"), Environment.GetEnvironmentVariable("PATH"));
+        var stderr = Console.Error;
+        var captured = new StringWriter();
+        Environment.SetEnvironmentVariable("DISPLAY", ":987");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(xmessage) + ":" + path);
+        Console.SetError(captured);
+        try { FatalError.Show(new InvalidOperationException("disco cheio")); }
+        finally
+        {
+            Console.SetError(stderr);
+            Environment.SetEnvironmentVariable("DISPLAY", display);
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.Contains("O GaldeLio encontrou um erro e precisa fechar.", captured.ToString());
+        Assert.Contains(Log.FilePath, captured.ToString());
+        Assert.Contains("Erro fatal", File.ReadAllText(Log.FilePath));
+    }
 }

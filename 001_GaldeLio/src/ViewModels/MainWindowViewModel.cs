@@ -937,7 +937,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         if (item != null) { item.Job = job; if (item.Entry != null && item.LatestVersion == null) item.LatestVersion = await _updates.GetFirstVersionAsync(item.Entry.VersionCandidates); }
         bool installed() => item?.IsInstalled == true;
         string? installedVersion() => item?.Version;
-        bool stillOutdated() => job.Request.IsUpdate && installed() && VersionUtil.IsNewer(item!.LatestVersion, installedVersion());
+        bool stillOutdated() => installed() && VersionUtil.IsNewer(item!.LatestVersion, installedVersion());
         // The check retries up to 4 times, 8 seconds apart (about 32 seconds in all), while the
         // script reported success but the program is missing or still outdated. A failed script is
         // not retried.

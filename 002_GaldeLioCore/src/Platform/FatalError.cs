@@ -28,7 +28,6 @@ public static class FatalError
                 var quoted = "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 if (Run("osascript", "-e", $"display dialog {quoted} with title \"GaldeLio\" buttons {{\"OK\"}} with icon stop")) return;
             }
-            else if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WAYLAND_DISPLAY"))) { }
             else if (Run("zenity", "--error", "--title=GaldeLio", "--text=" + text)
                      || Run("kdialog", "--title", "GaldeLio", "--error", text)
                      || Run("xmessage", "-center", text))
@@ -48,6 +47,6 @@ public static class FatalError
         using var proc = Process.Start(psi);
         if (proc is null) return false;
         proc.WaitForExit();
-        return proc.ExitCode == 0 || proc.ExitCode == 1;
+        return proc.ExitCode == 0;
     }
 }

@@ -5,9 +5,8 @@ app="prisma"
 nome="EvvoTro Prisma"
 dados="${XDG_DATA_HOME:-$HOME/.local/share}"
 dir="$dados/evvotro/$app"
-# Primeira instalação: 2.0.0; com o software já instalado, a versão publicada (2.1.0).
-versao="2.0.0"
-[ -f "$dir/versao.txt" ] && versao="2.1.0"
+# Instala sempre a versão publicada em versao.txt.
+versao="2.1.0"
 
 echo "[info] Instalando o $nome $versao em $dir"
 mkdir -p "$dir" "$dados/applications"

@@ -5,9 +5,8 @@ app="studio"
 nome="EvvoTro Studio"
 dados="${XDG_DATA_HOME:-$HOME/.local/share}"
 dir="$dados/evvotro/$app"
-# Primeira instalação: 1.5.0; com o software já instalado, a versão publicada (1.5.0).
+# Instala sempre a versão publicada em versao.txt.
 versao="1.5.0"
-[ -f "$dir/versao.txt" ] && versao="1.5.0"
 
 echo "[info] Instalando o $nome $versao em $dir"
 mkdir -p "$dir" "$dados/applications"
