@@ -22,6 +22,4 @@ public sealed class FilterOption : ViewModelBase
 
     /// <summary>Texto do chip: rótulo e contagem.</summary>
     public string Text => $"{Label}  {_count}";
-
-    public override string ToString() => Text;
 }
