@@ -191,7 +191,7 @@ public static class ScriptRunner
             var scriptArg = script.Replace("'", "'\\''");
             var logArg = log.Replace("'", "'\\''");
             psi.ArgumentList.Add("-c");
-            psi.ArgumentList.Add($"exec /bin/bash '{scriptArg}' >> '{logArg}' 2>&1 < /dev/null");
+            psi.ArgumentList.Add($"exec {(bash == "/usr/bin/env" ? "bash" : bash)} '{scriptArg}' >> '{logArg}' 2>&1 < /dev/null");
             psi.Environment["TERM"] = "dumb";
             return psi;
         }

@@ -51,7 +51,8 @@ public static class IconSources
             if (Resolve(u, baseUri) is not { } full) continue;
             var path = new Uri(full).AbsolutePath;
             // URLs outside the portal base yield no folder.
-            if (!path.StartsWith(baseUri.AbsolutePath, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!new Uri(full).Host.Equals(baseUri.Host, StringComparison.OrdinalIgnoreCase)
+                || !path.StartsWith(baseUri.AbsolutePath, StringComparison.OrdinalIgnoreCase)) continue;
             var segs = path[baseUri.AbsolutePath.Length..].Split('/', StringSplitOptions.RemoveEmptyEntries);
             // At least two segments are required so that a file sitting directly under the base is
             // not mistaken for a folder; e.g. "app/setup.exe" gives "app", while "setup.exe" gives
