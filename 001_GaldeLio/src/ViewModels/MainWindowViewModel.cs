@@ -355,6 +355,8 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         var changed = await _catalog.RefreshRemoteAsync(_updates.Http).ConfigureAwait(false);
         await Dispatcher.UIThread.InvokeAsync(async () =>
         {
+            // A scan already running uses the old catalogue, so the new one waits for it to end.
+            while (changed && Interlocked.CompareExchange(ref _refreshing, 0, 0) == 1) await Task.Delay(200);
             if (changed) await RefreshAsync(false);
             NotifyNewSoftware();
         });
