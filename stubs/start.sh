@@ -7,7 +7,7 @@ here="$(cd "$(dirname "$0")" && pwd)"
 root="$(dirname "$here")"
 
 # Compila antes de desviar a rede para a réplica (o restore do NuGet precisa da rede normal).
-dotnet build -v q -nologo "$root/001_GaldeLio/src" >&2
+dotnet build -v q -nologo "$root/src/GaldeLio" >&2
 
 work="$(mktemp -d)"
 python3 "$here/portal/portal.py" --dir "$work" &
@@ -18,4 +18,4 @@ for _ in $(seq 100); do [ -s "$work/porta" ] && break; sleep 0.1; done
 
 export HTTPS_PROXY="http://127.0.0.1:$(cat "$work/porta")" https_proxy="http://127.0.0.1:$(cat "$work/porta")"
 export SSL_CERT_FILE="$work/ca.pem"
-dotnet run --no-build --project "$root/001_GaldeLio/src" -- "$@"
+dotnet run --no-build --project "$root/src/GaldeLio" -- "$@"
