@@ -16,7 +16,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using Icon = GaldeLio.Controls.Icon;
 
-namespace CompiledAvaloniaXaml
+namespace GaldeLio.Controls
 {
     [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
     public partial class ControlStyles
@@ -25,7 +25,7 @@ namespace CompiledAvaloniaXaml
         /// Relative font family names in the log text box are resolved against this URI. It is the
         /// style file's own resource address.
         /// </summary>
-        private static readonly Uri BaseUri = new Uri("avares://GaldeLio/Styles/Controls.axaml");
+        private static readonly Uri BaseUri = new Uri("avares://GaldeLio/Assets/Styles.axaml");
 
         /// <summary>
         /// Colours are packed ARGB with alpha in the top byte. 16777215 is 0x00FFFFFF, so alpha is

@@ -1,6 +1,6 @@
 using Avalonia.Styling;
 
-namespace CompiledAvaloniaXaml;
+namespace GaldeLio.Controls;
 
 /// <summary>Os estilos dos controles (Assets/Styles.axaml) montados por <see cref="Populate"/>.</summary>
 public partial class ControlStyles : Styles
