@@ -71,12 +71,12 @@ public sealed class LinuxDetector : IAppDetector
     {
         var seenFiles = new HashSet<string>(StringComparer.Ordinal);
 
-        foreach (var neededDir in _desktopDirs ?? DefaultDesktopDirs())
+        foreach (var desktopDir in _desktopDirs ?? DefaultDesktopDirs())
         {
             // .desktop da raiz e de subpastas (menu agrupado: dir/evvotro/evvotro.desktop)
-            var files = Matcher.SafeFiles(neededDir, "*.desktop").ToList();
+            var files = Matcher.SafeFiles(desktopDir, "*.desktop").ToList();
             // Only one level of subfolders is searched.
-            foreach (var sub in Matcher.SafeDirs(neededDir)) files.AddRange(Matcher.SafeFiles(sub, "*.desktop"));
+            foreach (var sub in Matcher.SafeDirs(desktopDir)) files.AddRange(Matcher.SafeFiles(sub, "*.desktop"));
 
             foreach (var file in files)
             {

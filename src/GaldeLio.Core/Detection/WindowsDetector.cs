@@ -351,13 +351,13 @@ public sealed class WindowsDetector : IAppDetector
             }
         }
         // melhor esforço: pela pasta, mas só registra se o nome da pasta OU o executável parecerem EvvoTro
-        var fdEntry = Matcher.Match(catalog, Path.GetFileName(dir), null);
-        var exe = FindExeInDir(dir, fdEntry, Path.GetFileName(dir));
+        var folderEntry = Matcher.Match(catalog, Path.GetFileName(dir), null);
+        var exe = FindExeInDir(dir, folderEntry, Path.GetFileName(dir));
         if (exe is null || Matcher.IsSelf(exe)) return;
         // Guessed executables are recorded only when the folder matched the catalog or the file
         // name looks like EvvoTro.
-        bool trusted = fdEntry is not null || Matcher.IsEvvoTro(Path.GetFileName(exe));
-        if (trusted) AddFromExe(catalog, found, exe, fdEntry ?? Matcher.Match(catalog, Path.GetFileName(dir), exe), "pasta");
+        bool trusted = folderEntry is not null || Matcher.IsEvvoTro(Path.GetFileName(exe));
+        if (trusted) AddFromExe(catalog, found, exe, folderEntry ?? Matcher.Match(catalog, Path.GetFileName(dir), exe), "pasta");
     }
 
     private static void AddFromExe(Catalog catalog, List<DetectedApp> found, string exe, CatalogEntry? entry, string source)
@@ -455,14 +455,14 @@ public sealed class ShellLink
                 // The LinkInfo size covers the whole block, so parsing resumes at start + size
                 // whatever was read inside it.
                 int start = pos, size = BitConverter.ToInt32(d, start);
-                int lipHeaderSize = BitConverter.ToInt32(d, start + 4);
-                uint lipFlags = BitConverter.ToUInt32(d, start + 8);
-                if ((lipFlags & 1) != 0)  // VolumeIDAndLocalBasePath
+                int linkInfoHeaderSize = BitConverter.ToInt32(d, start + 4);
+                uint linkInfoFlags = BitConverter.ToUInt32(d, start + 8);
+                if ((linkInfoFlags & 1) != 0)  // VolumeIDAndLocalBasePath
                 {
                     string? local = null, suffix = null;
                     // A LinkInfo header of 36 bytes or more carries extra offsets to the UTF-16
                     // paths.
-                    if (lipHeaderSize >= 36)
+                    if (linkInfoHeaderSize >= 36)
                     {
                         // header estendido: os caminhos em UTF-16 têm prioridade sobre os ANSI
                         int localBaseOffsetUnicode = BitConverter.ToInt32(d, start + 28);

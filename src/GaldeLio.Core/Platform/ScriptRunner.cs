@@ -163,19 +163,19 @@ public static class ScriptRunner
                 ? $"-NoProfile -ExecutionPolicy Bypass -Command \"& '{Q(script)}' *>&1 | Tee-Object -FilePath '{Q(log)}'; Write-Host ''; Read-Host 'Pressione Enter para fechar' | Out-Null\""
                 : $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -Command \"& '{Q(script)}' *>> '{Q(log)}'; exit $LASTEXITCODE\"";
 
-            var pui = new ProcessStartInfo(ps, args) { WorkingDirectory = Path.GetTempPath() };
+            var psi = new ProcessStartInfo(ps, args) { WorkingDirectory = Path.GetTempPath() };
             if (elevate || showWindow)
             {
-                pui.UseShellExecute = true; // ShellExecute: escala com Verb=runas / UAC
-                if (elevate) pui.Verb = "runas";
-                pui.WindowStyle = showWindow ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden;
+                psi.UseShellExecute = true; // ShellExecute: escala com Verb=runas / UAC
+                if (elevate) psi.Verb = "runas";
+                psi.WindowStyle = showWindow ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden;
             }
             else
             {
-                pui.UseShellExecute = false;
-                pui.CreateNoWindow = true;
+                psi.UseShellExecute = false;
+                psi.CreateNoWindow = true;
             }
-            return pui;
+            return psi;
         }
         else
         {
