@@ -273,7 +273,6 @@ public sealed class AppItemViewModel : ViewModelBase
         if (!string.IsNullOrWhiteSpace(Entry?.SvgIcon))
         {
             var svg = Entry.SvgIcon!;
-            var fallbackHttp = http;
             Task.Run(() =>
             {
                 try
@@ -290,7 +289,7 @@ public sealed class AppItemViewModel : ViewModelBase
                     }
                 }
                 catch (Exception ex) { Log.Warn("Ícone SVG do portal indisponível: " + Name, ex); }
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => LoadIconFallback(fallbackHttp, portalBase));
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => LoadIconFallback(http, portalBase));
             });
             // The fallback is started from inside the task, so the synchronous path must not also
             // run it.

@@ -692,7 +692,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
 
     private async Task CheckUpdatesAsync(bool userRequested)
     {
-        var remote = await _updates.GetRemoteVersionAsync("https://downloads.example/download/galdelio/versao.txt").ConfigureAwait(false);
+        var remote = await _updates.GetRemoteVersionAsync(UpdateService.DownloadsBase + "versao.txt").ConfigureAwait(false);
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             // The toast fires only when the advertised version changes, so the 3-hour timer does
@@ -856,12 +856,12 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         ShowJob(job);
         // A cached version is preferred. The remote is asked only if no update was detected
         // earlier, for example when this job was started without a prior check.
-        var version = LauncherUpdateVersion ?? await _updates.GetRemoteVersionAsync("https://downloads.example/download/galdelio/versao.txt");
+        var version = LauncherUpdateVersion ?? await _updates.GetRemoteVersionAsync(UpdateService.DownloadsBase + "versao.txt");
         if (version == null) { FailSelf(job, "Não foi possível consultar a versão publicada no portal."); return; }
         string setup;
         try
         {
-            setup = await Task.Run(() => SelfUpdater.DownloadAsync(_updates.Http, "https://downloads.example/download/galdelio/", version, job.AppendLine, job.Cts.Token));
+            setup = await Task.Run(() => SelfUpdater.DownloadAsync(_updates.Http, UpdateService.DownloadsBase, version, job.AppendLine, job.Cts.Token));
         }
         catch (OperationCanceledException) { job.State = JobState.Canceled; job.Message = "Atualização cancelada."; return; }
         catch (Exception ex)
