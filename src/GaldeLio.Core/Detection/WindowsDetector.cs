@@ -413,7 +413,7 @@ public sealed class WindowsDetector : IAppDetector
         if (comma > 2 && int.TryParse(path[(comma + 1)..].Trim(), out var i)) { index = i; path = path[..comma].Trim().Trim('"'); }
         path = AppPaths.Expand(path);
         if (!File.Exists(path)) return null;
-        // se o ícone apontar para o navegador (caso comum em atalhos web), ignora: o LogoResolver decide.
+        // se o ícone apontar para o navegador (caso comum em atalhos web), ignora: vale o ícone do alvo ou o do portal.
         if (Matcher.IsBrowser(path)) return null;
         // An index of 0 is dropped, giving a plain path. Other values keep the "path,index" form.
         return index != 0 ? $"{path},{index}" : path;

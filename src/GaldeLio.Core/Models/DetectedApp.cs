@@ -21,7 +21,7 @@ public enum LaunchKind
 /// </summary>
 public sealed class DetectedApp
 {
-    /// <summary>Identificador do catálogo (chave de áudio). Quando não há correspondência: "x-&lt;hash&gt;".</summary>
+    /// <summary>Identificador do catálogo (chave de favoritos e usos). Quando não há correspondência: "x-&lt;hash&gt;".</summary>
     public string Id { get; set; } = "";
     /// <summary>Nome amigável (do catálogo ou derivado do caminho).</summary>
     public string Name { get; set; } = "";

@@ -123,8 +123,8 @@ public partial class MainWindow : Window
     {
         if (!CloseAllowed)
         {
-            // O botão X (ou Alt+F4) só minimiza para a bandeja: servidor e janela
-            // continuam prontos para receber as peças dos outros computadores.
+            // O botão X (ou Alt+F4) só minimiza para a bandeja: a janela e o view model
+            // continuam prontos para voltar pela bandeja ou por outra execução.
             e.Cancel = true;
             // Arms a one-shot restore on the next pointer release while hidden; BringToFront
             // removes it so it never fires twice.
