@@ -25,7 +25,7 @@ public sealed class AppItemViewModel : ViewModelBase
     private DateTime? _lastUsed;
     private InstallJobViewModel? _job;
 
-    public AppItemViewModel(MainWindowViewModel owner, DetectedApp? app, CatalogEntry entry)
+    public AppItemViewModel(MainWindowViewModel owner, DetectedApp? app, CatalogEntry? entry)
     {
         Owner = owner;
         App = app;
