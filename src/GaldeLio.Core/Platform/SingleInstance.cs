@@ -5,7 +5,7 @@ using GaldeLio.Core.Services;
 namespace GaldeLio.Core.Platform;
 
 /// <summary>
-/// Uma única janela do T-Cloud App por usuário: um <see cref="Mutex"/> nomeado por
+/// Uma única janela do GaldeLio por usuário: um <see cref="Mutex"/> nomeado por
 /// usuário+máquina marca o dono e um pipe nomeado recebe o pedido "mostrar" de uma segunda
 /// execução. Na segunda execução o mutex falha, o pipe da instância de pé recebe o sinal e
 /// traz a janela para frente.

@@ -6,7 +6,7 @@ namespace GaldeLio.Core.Services;
 /// <summary>Utilidades de texto: comparação sem acentos, hash estável, nomes legíveis e siglas.</summary>
 public static class TextUtil
 {
-    /// <summary>Minúsculas, sem acentos, só letras e dígitos ("T-Cloud Ltda." → "tcloudltda").</summary>
+    /// <summary>Minúsculas, sem acentos, só letras e dígitos ("São Paulo Ltda." → "saopauloltda").</summary>
     public static string Normalize(string? text)
     {
         if (string.IsNullOrEmpty(text)) return "";
